@@ -8,7 +8,7 @@ using Microsoft.Win32;
 
 internal static class Program
 {
-    private const string PayloadHash = "dd7fa22a1c9ea45562affa1521e36af5421b71456a44ae1f8855ae34d5325861";
+    private const string PayloadHash = "7762217b82c7ef88817e387493add98f882c337313ddb1c04f8ecc6c4167ccff";
     private const string Build = "20261017-r5";
     private const string RegistryPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\XRemoteDesktop";
 

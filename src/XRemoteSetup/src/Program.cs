@@ -8,7 +8,7 @@ using Microsoft.Win32;
 
 internal static class Program
 {
-    private const string PayloadHash = "7762217b82c7ef88817e387493add98f882c337313ddb1c04f8ecc6c4167ccff";
+    private const string PayloadHash = "9dcaaee12829b73104e80cf3634e0be2fe14d9e71a78b4720bbad83cef09b094";
     private const string Build = "20261017-r5";
     private const string RegistryPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\XRemoteDesktop";
 

@@ -166,8 +166,7 @@ internal static class Program
     private static void RemoveOwnedShortcut(string path)
     {
         if (!File.Exists(path)) return;
-        var shellType = Type.GetTypeFromProgID("WScript.Shell")!;
-        dynamic shell = Activator.CreateInstance(shellType)!;
+        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
         dynamic link = shell.CreateShortcut(path);
         string target = link.TargetPath;
         Marshal.FinalReleaseComObject(link); Marshal.FinalReleaseComObject(shell);
